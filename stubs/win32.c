@@ -130,7 +130,13 @@ static int caps(int buttons, uint8_t *list, uint16_t *n, const uint8_t *pp)
 int HidP_GetButtonCaps(int type, uint8_t *list, uint16_t *n, const uint8_t *pp) { return caps(1, list, n, pp); }
 int HidP_GetValueCaps(int type, uint8_t *list, uint16_t *n, const uint8_t *pp) { return caps(0, list, n, pp); }
 
-/* Finds the fields of the report in data that fit; a link of 0 takes any link collection. */
+/* A field of the report, of the kind and page asked for; a link of 0 takes any link collection. */
+static int fits(const Field *f, uint8_t id, int buttons, uint16_t page, uint16_t link)
+{
+    return f->report == id && (f->size == 1) == buttons && f->page == page && (!link || f->link == link);
+}
+
+/* Tells whether the report in data has any field that fits. */
 static int match(const uint8_t *pp, const uint8_t *data, int buttons, uint16_t page, uint16_t link, Parsed *p, uint8_t *id)
 {
     int known = 0, found = 0;
@@ -139,9 +145,8 @@ static int match(const uint8_t *pp, const uint8_t *data, int buttons, uint16_t p
     for (int i = 0; i < p->count; i++)
     {
         Field *f = &p->fields[i];
-        if (f->report != *id) continue;
-        known = 1;
-        if ((f->size == 1) == buttons && f->page == page && (!link || f->link == link)) found = 1;
+        known |= f->report == *id;
+        found |= fits(f, *id, buttons, page, link);
     }
     return !known ? INCOMPATIBLE_REPORT_ID : !found ? USAGE_NOT_FOUND : SUCCESS;
 }
@@ -157,8 +162,7 @@ int HidP_GetUsages(int type, uint16_t page, uint16_t link, uint16_t *list, uint3
     for (int i = 0; i < p.count; i++)
     {
         Field *f = &p.fields[i];
-        if (f->report != id || f->size != 1 || f->page != page || (link && f->link != link)) continue;
-        if (!bits(data, len, f->bit + (p.ids ? 8 : 0), 1)) continue;
+        if (!fits(f, id, 1, page, link) || !bits(data, len, f->bit + (p.ids ? 8 : 0), 1)) continue;
         if (k == *n) return BUFFER_TOO_SMALL;
         list[k++] = f->usage;
     }
@@ -176,7 +180,7 @@ int HidP_GetUsageValue(int type, uint16_t page, uint16_t link, uint16_t usage, u
     for (int i = 0; i < p.count; i++)
     {
         Field *f = &p.fields[i];
-        if (f->report != id || f->size == 1 || f->page != page || (link && f->link != link) || f->usage != usage) continue;
+        if (!fits(f, id, 0, page, link) || f->usage != usage) continue;
         *value = bits(data, len, f->bit + (p.ids ? 8 : 0), f->size);
         return SUCCESS;
     }
