@@ -77,17 +77,17 @@ internal void Read(IntPtr input, Action<string, string, string> emit)
     { buffer = buffer == IntPtr.Zero ? Marshal.AllocHGlobal((int)size) : Marshal.ReAllocHGlobal(buffer, (IntPtr)(int)size); capacity = size; }
     if (GetRawInputData(input, RID_INPUT, buffer, ref size, header) != size ||
         Marshal.ReadInt32(buffer) != 2) return;
-    int rawSize = Marshal.ReadInt32(buffer, (int)header), dataSize = Marshal.ReadInt32(buffer, (int)header + 4);
+    int reportSize = Marshal.ReadInt32(buffer, (int)header), count = Marshal.ReadInt32(buffer, (int)header + 4);
     // The report size times the count is computed in long so it cannot overflow. It must fit in
     // the bytes after the header and the two counts, or the loop below would read past the packet.
-    if (rawSize <= 0 || dataSize <= 0 || (long)dataSize * rawSize > size - header - 8) return;
+    if (reportSize <= 0 || count <= 0 || (long)count * reportSize > size - header - 8) return;
     IntPtr handle = Marshal.ReadIntPtr(buffer, 8);
     Device device;
     if (!devices.TryGetValue(handle, out device))
     { device = new Device(handle, ++serial); devices.Add(handle, device); }
     // Reports are laid out back to back. For example, with a header of 24, a report size of 10 and
     // n = 2, the third report starts at offset 52.
-    for (int n = 0; n < dataSize; n++) device.Read(IntPtr.Add(buffer, (int)header + 8 + n * rawSize), (uint)rawSize, emit);
+    for (int n = 0; n < count; n++) device.Read(IntPtr.Add(buffer, (int)header + 8 + n * reportSize), (uint)reportSize, emit);
 }
 
 public void Dispose()
