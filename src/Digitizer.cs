@@ -199,8 +199,8 @@ private sealed class Device : IDisposable
                     foreach (int u in slot.buttons) flags.Append(Names[u]).Append('=')
                         .Append(Array.IndexOf(active, Buttons[u], 0, (int)n) >= 0 ? '1' : '0').Append(' ');
             }
-            foreach (int u in slot.flagValues) if (HidP_GetUsageValue(0, Page, slot.link, Buttons[u], out uint l, pp, data, len) == Success)
-                    flags.Append(Names[u]).Append('=').Append(l).Append(' ');
+            foreach (int u in slot.flagValues) if (HidP_GetUsageValue(0, Page, slot.link, Buttons[u], out uint value, pp, data, len) == Success)
+                    flags.Append(Names[u]).Append('=').Append(value).Append(' ');
             foreach (int u in slot.values) if (HidP_GetUsageValue(0, Page, slot.link, Values[u], out uint value, pp, data, len) == Success)
                     metrics.Append(ValueNames[u]).Append('=').Append(value).Append(' ');
             if (flags.Length != 0 || metrics.Length != 0)
