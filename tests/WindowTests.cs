@@ -41,13 +41,16 @@ private static T Find<T>(Control parent, Func<T, bool> fit) where T : Control
 private static void Click(Control window, string text) { Find<Button>(window, b => b.Text == text).PerformClick(); }
 
 /// <summary>
-/// A copy of sleep named ClassIn, for the script's "focus ClassIn".
+/// A copy of sleep named ClassIn, for the script's "focus ClassIn". Mono's Process.Start returns
+/// before the exec, while the child still bears the parent's name, so it waits for the name.
 /// </summary>
 private static Process ClassIn()
 {
     string path = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName, "ClassIn");
     File.Copy("/bin/sleep", path);
-    return Process.Start(path, "60");
+    var process = Process.Start(path, "60");
+    SpinWait.SpinUntil(() => File.ReadAllText("/proc/" + process.Id + "/comm").Trim() == "ClassIn", 5000);
+    return process;
 }
 
 /// <summary>
