@@ -107,8 +107,8 @@ internal sealed class Trial
         if (Count == 0) s.AppendLine("未收到可用输入。此组证据不足。");
         else
         {
-            s.AppendLine("来源：" + string.Join("，", new List<string>(sources).ToArray()));
-            s.AppendLine("观察到的置位标记：" + (flags.Count == 0 ? "无" : string.Join("，", new List<string>(flags).ToArray())));
+            s.AppendLine("来源：" + string.Join("，", sources));
+            s.AppendLine("观察到的置位标记：" + (flags.Count == 0 ? "无" : string.Join("，", flags)));
         }
         foreach (string line in timeline) s.AppendLine(line);
         if (skipped != 0) s.AppendLine("另有 " + skipped + " 条变化超出明细上限。");
