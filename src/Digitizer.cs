@@ -39,7 +39,7 @@ private const ushort Page = 13;
 /// <summary>
 /// Status returned by the HidP functions when they succeed. Every call result is compared with it.
 /// </summary>
-private const int Success = 1114112;
+private const int Success = 0x110000;
 private readonly Dictionary<IntPtr, Device> devices = new Dictionary<IntPtr, Device>();
 private IntPtr buffer;
 private uint capacity;
